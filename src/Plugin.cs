@@ -16,7 +16,10 @@ namespace QLDAutoCADPlugin
     /// </summary>
     public class Plugin : IExtensionApplication
     {
-        private static MainWindow _window;
+        // The window is held as object so that this class also loads where WPF is missing (the
+        // banner still shows); only the members that use the window need WPF.
+        private static object _windowInstance;
+        private static MainWindow _window { get => (MainWindow)_windowInstance; set => _windowInstance = value; }
         private static bool _resolverRegistered;
 
         public void Initialize()

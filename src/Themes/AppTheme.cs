@@ -1,0 +1,8 @@
+namespace QLDAutoCADPlugin.Themes
+{
+    public enum AppTheme
+    {
+        Light,
+        Dark
+    }
+}
