@@ -2,7 +2,6 @@
 // had here. One empty drawing is open at the start, as in AutoCAD; messages and alerts go to the
 // console; system variables keep what is set; commands sent are kept, not run.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
@@ -29,7 +28,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static void SetSystemVariable(string name, object value) => Core.Application.SetSystemVariable(name, value);
     }
 
-    public sealed class DocumentCollection : IEnumerable
+    public sealed class DocumentCollection
     {
         private readonly List<Document> _documents = new List<Document>();
 
@@ -55,8 +54,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             _documents.Remove(doc);
             MdiActiveDocument = _documents.Count > 0 ? _documents[_documents.Count - 1] : null;
         }
-
-        public IEnumerator GetEnumerator() => _documents.GetEnumerator();
     }
 
     public sealed class Document

@@ -45,7 +45,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsNull => Target == null;
         public bool IsErased => Target != null && Target.IsErased;
         public Handle Handle => Target?.Handle ?? default;
-        public Database Database => Target?.Database;
 
         public bool Equals(ObjectId other) => ReferenceEquals(Target, other.Target);
         public override bool Equals(object obj) => obj is ObjectId other && Equals(other);

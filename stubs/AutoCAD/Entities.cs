@@ -85,7 +85,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private List<Point2d> _vertices = new List<Point2d>();
 
         public bool Closed { get; set; }
-        public int NumberOfVertices => _vertices.Count;
 
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth)
             => _vertices.Insert(index, pt);

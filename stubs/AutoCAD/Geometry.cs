@@ -48,8 +48,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
-
-        public override string ToString() => $"({X},{Y},{Z})";
     }
 
     /// <summary>Only displacements are made by the plug-in, so that is all this matrix holds.</summary>

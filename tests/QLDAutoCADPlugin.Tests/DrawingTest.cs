@@ -22,8 +22,8 @@ namespace QLDAutoCADPlugin.Tests
         static DrawingTest()
         {
             Directory.CreateDirectory(TempRoot);
+            // Mono takes ApplicationData from XDG_CONFIG_HOME.
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(TempRoot, "appdata"));
-            Environment.SetEnvironmentVariable("APPDATA", Path.Combine(TempRoot, "appdata"));
             AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(TempRoot, true);
         }
 
