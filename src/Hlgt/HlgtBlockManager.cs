@@ -9,8 +9,8 @@ namespace QLDAutoCADPlugin.Hlgt
     public static class HlgtBlockManager
     {
         /// <summary>
-        /// Any block of the same name is erased first, so the definition is rebuilt from the
-        /// current source entities.
+        /// A block of the same name keeps its definition, which references already placed use,
+        /// and only its entities are replaced, so it is rebuilt from the current source entities.
         /// </summary>
         public static ObjectId CreateOrReplaceBlock(
             Transaction tr,
@@ -21,15 +21,19 @@ namespace QLDAutoCADPlugin.Hlgt
             Extents3d extents)
         {
             var table = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
+            BlockTableRecord blockDef;
             if (table.Has(blockName))
             {
-                var existing = (BlockTableRecord)tr.GetObject(table[blockName], OpenMode.ForWrite);
-                existing.Erase();
+                blockDef = (BlockTableRecord)tr.GetObject(table[blockName], OpenMode.ForWrite);
+                foreach (ObjectId old in blockDef)
+                    tr.GetObject(old, OpenMode.ForWrite).Erase();
             }
-
-            var blockDef = new BlockTableRecord { Name = blockName };
-            table.Add(blockDef);
-            tr.AddNewlyCreatedDBObject(blockDef, true);
+            else
+            {
+                blockDef = new BlockTableRecord { Name = blockName };
+                table.Add(blockDef);
+                tr.AddNewlyCreatedDBObject(blockDef, true);
+            }
 
             // Z is forced to 0 so the shift only moves in plan.
             var min = new Point3d(extents.MinPoint.X, extents.MinPoint.Y, 0);

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -99,6 +100,15 @@ namespace QLDAutoCADPlugin.Tests
             var ext = placed.GeometricExtents;
             Assert.Equal(((ext.MinPoint.X + ext.MaxPoint.X) / 2, (ext.MinPoint.Y + ext.MaxPoint.Y) / 2),
                 (view.CenterPoint.X, view.CenterPoint.Y));
+
+            // With its handle forgotten the case is drawn again; the reference placed before
+            // keeps the rebuilt definition.
+            File.Delete(Path.Combine(AppDataFolder, "hlgt_handles.json"));
+            record.Handle = "";
+            HlgtService.FocusCase(record, 3);
+
+            Assert.Equal(2, ModelSpace<BlockReference>(HlgtConstants.LayerBlock).Count);
+            Assert.False(placed.BlockTableRecord.IsErased);
         }
 
         [Theory]
