@@ -90,9 +90,10 @@ namespace QLDAutoCADPlugin.Hlgt
 
         private static void ApplyCurrentSysVars()
         {
+            // DIMSTYLE is read-only in AutoCAD; its failure must not keep the variables below unset.
+            try { Application.SetSystemVariable("DIMSTYLE", StyleName); } catch { }
             try
             {
-                Application.SetSystemVariable("DIMSTYLE", StyleName);
                 // Measurements are displayed at half the drawn length.
                 Application.SetSystemVariable("DIMLFAC", 0.5);
                 Application.SetSystemVariable("DIMSCALE", OverallScale);
