@@ -88,7 +88,7 @@ namespace QLDAutoCADPlugin.UI
             }
             catch
             {
-                LblConnected.Text = "● Connected";
+                LblConnected.Text = "○ Idle";
                 LblAcadVersion.Text = "AutoCAD";
             }
         }
