@@ -18,9 +18,10 @@ namespace QLDAutoCADPlugin.Hlgt
                 "hlgt_handles.json");
 
         /// <summary>
-        /// A missing or unreadable store gives an empty list, so callers never see null.
+        /// A missing or unreadable store gives an empty list, so callers never see null; with
+        /// strict, an unreadable store throws instead.
         /// </summary>
-        public static List<HlgtHandleEntry> LoadAll()
+        public static List<HlgtHandleEntry> LoadAll(bool strict = false)
         {
             try
             {
@@ -28,7 +29,7 @@ namespace QLDAutoCADPlugin.Hlgt
                 var json = File.ReadAllText(StorePath);
                 return JsonConvert.DeserializeObject<List<HlgtHandleEntry>>(json) ?? new List<HlgtHandleEntry>();
             }
-            catch
+            catch when (!strict)
             {
                 return new List<HlgtHandleEntry>();
             }
@@ -41,10 +42,15 @@ namespace QLDAutoCADPlugin.Hlgt
 
         /// <summary>
         /// Replaces the entry with the same Stt or appends; the whole file is rewritten each time.
+        /// A store that can't be read now (locked, or not valid JSON) is left as it is, since
+        /// rewriting it with this entry alone would lose the others; the workbook still keeps the
+        /// handle.
         /// </summary>
         public static void Upsert(HlgtHandleEntry entry)
         {
-            var all = LoadAll();
+            List<HlgtHandleEntry> all;
+            try { all = LoadAll(strict: true); }
+            catch { return; }
             var idx = all.FindIndex(x => x.Stt == entry.Stt);
             if (idx >= 0) all[idx] = entry;
             else all.Add(entry);
