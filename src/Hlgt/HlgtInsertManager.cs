@@ -41,7 +41,7 @@ namespace QLDAutoCADPlugin.Hlgt
             return new Autodesk.AutoCAD.Geometry.Point3d(x, y, 0);
         }
 
-        public static double HosSoScale(Extents3d sourceExtents, double slotWidth = 80, double slotHeight = 60)
+        public static double HoSoScale(Extents3d sourceExtents, double slotWidth = 80, double slotHeight = 60)
         {
             var w = sourceExtents.MaxPoint.X - sourceExtents.MinPoint.X;
             var h = sourceExtents.MaxPoint.Y - sourceExtents.MinPoint.Y;

@@ -83,7 +83,7 @@ namespace QLDAutoCADPlugin.Hlgt
 
                 insert = HlgtInsertManager.PlanInsertPoint(record, kmStart);
                 var refId = HlgtBlockManager.InsertBlock(tr, db, ms, record.BlockName, insert,
-                    HlgtInsertManager.HosSoScale(extents));
+                    HlgtInsertManager.HoSoScale(extents));
                 ZoomTo(doc.Editor, ((Entity)tr.GetObject(refId, OpenMode.ForRead)).GeometricExtents);
                 handle = refId.Handle.ToString();
                 tr.Commit();

@@ -80,7 +80,7 @@ namespace QLDAutoCADPlugin.Tests
             Assert.Equal("HL_00017", placed.Name);
             var expected = HlgtInsertManager.PlanInsertPoint(record, 3);
             Assert.Equal((expected.X, expected.Y), (placed.Position.X, placed.Position.Y));
-            Assert.Equal(HlgtInsertManager.HosSoScale(DefinitionExtents("HL_00017")), placed.ScaleFactors.X, 9);
+            Assert.Equal(HlgtInsertManager.HoSoScale(DefinitionExtents("HL_00017")), placed.ScaleFactors.X, 9);
             Assert.Empty(ModelSpace<Entity>(HlgtConstants.LayerTemp));
             var handle = placed.Handle.ToString();
             Assert.Equal(handle, record.Handle);
