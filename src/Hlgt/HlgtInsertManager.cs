@@ -6,7 +6,7 @@ namespace QLDAutoCADPlugin.Hlgt
 {
     public static class HlgtInsertManager
     {
-        public static Autodesk.AutoCAD.Geometry.Point3d PlanInsertPoint(HlgtRecord record, int planKmStart = 0)
+        public static Point3d PlanInsertPoint(HlgtRecord record, int planKmStart = 0)
         {
             var abs = record.AbsoluteMeters;
             if (abs < 0) abs = 0;
@@ -18,19 +18,18 @@ namespace QLDAutoCADPlugin.Hlgt
                 HlgtPlanLayout.FrameOriginY(0),
                 out var yTopBalanced,
                 out var yBotBalanced);
-            var scale = 0.3825;
             double x, yBase;
             // The first 500 m of a km go on the bottom centreline and the second 500 m on the top,
             // each restarting from xStart.
-            if (mRel < 500)
+            if (mRel < HlgtConstants.SegmentMeters)
             {
                 // At 0.3825 drawing units per metre, 345 m places x 131.96 units past the start.
-                x = xStart + mRel * scale;
+                x = xStart + mRel * HlgtPlanLayout.AlongScale;
                 yBase = yBotBalanced;
             }
             else
             {
-                x = xStart + (mRel - 500) * scale;
+                x = xStart + (mRel - HlgtConstants.SegmentMeters) * HlgtPlanLayout.AlongScale;
                 yBase = yTopBalanced;
             }
 
@@ -38,7 +37,7 @@ namespace QLDAutoCADPlugin.Hlgt
             // Right-side records sit below the centreline and others above, just past the outer
             // boundary offset.
             var y = record.IsRightSide ? yBase - offsetY : yBase + offsetY;
-            return new Autodesk.AutoCAD.Geometry.Point3d(x, y, 0);
+            return new Point3d(x, y, 0);
         }
 
         public static double HoSoScale(Extents3d sourceExtents, double slotWidth = 80, double slotHeight = 60)
