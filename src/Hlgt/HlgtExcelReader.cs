@@ -48,12 +48,12 @@ namespace QLDAutoCADPlugin.Hlgt
                 // Absolute distance in metres, e.g. Km12+345 gives 12345.
                 long abs = kmS * 1000L + mS;
 
-                var chieuLong = ParseDouble(Cell(ws, row, 8));
+                var chieuDai = ParseDouble(Cell(ws, row, 8));
                 var chieuRong = ParseDouble(Cell(ws, row, 9));
                 var dienTich = ParseDouble(Cell(ws, row, 10));
                 // Area is derived only when missing or non-positive, e.g. 4 x 2.5 gives 10.
-                if (dienTich <= 0 && chieuLong > 0 && chieuRong > 0)
-                    dienTich = chieuLong * chieuRong;
+                if (dienTich <= 0 && chieuDai > 0 && chieuRong > 0)
+                    dienTich = chieuDai * chieuRong;
 
                 list.Add(new HlgtRecord
                 {
@@ -65,7 +65,7 @@ namespace QLDAutoCADPlugin.Hlgt
                     BenTuyen = Cell(ws, row, 5),
                     ChuHo = Cell(ws, row, 6),
                     LoaiViPham = Cell(ws, row, 7),
-                    ChieuDai = chieuLong,
+                    ChieuDai = chieuDai,
                     ChieuRong = chieuRong,
                     DienTich = dienTich,
                     TinhTrangXuLy = Cell(ws, row, 11),
