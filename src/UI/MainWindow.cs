@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Autodesk.AutoCAD.ApplicationServices.Core;
 using QLDAutoCADPlugin.Configuration;
 using QLDAutoCADPlugin.Hlgt;
 using QLDAutoCADPlugin.Services;
